@@ -83,20 +83,26 @@ public class LocalizationSourceAnalyzerTests
         Assert.Empty(await AnalyzeAsync(source));
     }
 
+    // The runtime's assemblies and the stand-in are the same for every snippet, so they are read once.
+    private static readonly ImmutableArray<MetadataReference> s_references = ((string)AppContext.GetData("TRUSTED_PLATFORM_ASSEMBLIES")!)
+        .Split(Path.PathSeparator)
+        .Select(path => (MetadataReference)MetadataReference.CreateFromFile(path))
+        .ToImmutableArray();
+
+    private static readonly SyntaxTree s_stub =
+        CSharpSyntaxTree.ParseText(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "LocalizationSource.cs")));
+
     private static async Task<ImmutableArray<Diagnostic>> AnalyzeAsync(string source)
     {
-        var references = ((string)AppContext.GetData("TRUSTED_PLATFORM_ASSEMBLIES")!)
-            .Split(Path.PathSeparator)
-            .Select(path => MetadataReference.CreateFromFile(path));
         var compilation = CSharpCompilation.Create(
             "Analyzed",
             new[]
             {
-                CSharpSyntaxTree.ParseText(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "LocalizationSource.cs"))),
+                s_stub,
                 CSharpSyntaxTree.ParseText("global using OrchardCore.Localization;"),
                 CSharpSyntaxTree.ParseText(source),
             },
-            references,
+            s_references,
             new CSharpCompilationOptions(OutputKind.DynamicallyLinkedLibrary, nullableContextOptions: NullableContextOptions.Enable));
         Assert.Empty(compilation.GetDiagnostics().Where(diagnostic => diagnostic.Severity == DiagnosticSeverity.Error));
 
