@@ -323,6 +323,6 @@ Source extraction only collects compile-time constant values. Pass a constant, o
         // Keeps the first 39 characters and appends one ellipsis, so a long value previews at 40
         // characters, e.g. a 100-character value becomes 39 characters plus "…". Line breaks
         // become spaces first so the message stays on one line.
-        return flattened.Length > PreviewLength ? flattened.Substring(0, 39) + "…" : flattened;
+        return flattened.Length > PreviewLength ? flattened.Substring(0, PreviewLength - 1) + "…" : flattened;
     }
 }
